@@ -29,7 +29,7 @@ namespace SecGateConnector
         SecurityProvider securityProvider = new SecurityProvider();
         const string cleanupUserSessionCommand = "security.cleanup-user-session";
         const string cRegistryKey = "SecGateConnector";
-        const string cRSAPublicKey = "BgIAAACkAABSU0ExAAQAAAEAAQBB09lEQJoUw8Or0G0glkgsP3u1gJGTgeyxaTeudEUwX9oIxRab1aBied+2H90DAL0L8FP0fY3RsVHurEEfb1F+wvxniCvLwbjVoBq1O4Xqv4zJZoVLpY99r+dPWtoVh2fvBmZaKmdzewffpTjeKgLsKrEMiaD6NcIkCcfK7NX/rQ==";
+        string cRSAPublicKey = "BgIAAACkAABSU0ExAAQAAAEAAQBB09lEQJoUw8Or0G0glkgsP3u1gJGTgeyxaTeudEUwX9oIxRab1aBied+2H90DAL0L8FP0fY3RsVHurEEfb1F+wvxniCvLwbjVoBq1O4Xqv4zJZoVLpY99r+dPWtoVh2fvBmZaKmdzewffpTjeKgLsKrEMiaD6NcIkCcfK7NX/rQ==";
         const string deleteVirtualFileSystemObjects = "vfs.delete-user-objects";
         const string enqueueScanTaskCommand = "scan.task-enqueue";
         const string handshakeRequestCommand = "security.handshake-request";
@@ -123,6 +123,13 @@ namespace SecGateConnector
                 {
                     pgm.cCommandChannel = localAmqpRpcQueue;
                 }
+                // The ServerRsaPublicKey setting, when present and non-empty, replaces the built-in
+                // public key of the server.
+                String localServerRsaPublicKey = System.Configuration.ConfigurationManager.AppSettings["ServerRsaPublicKey"];
+                if (!String.IsNullOrEmpty(localServerRsaPublicKey))
+                {
+                    pgm.cRSAPublicKey = localServerRsaPublicKey;
+                }
                 // Get arguments from our command line.
                 try
                 {
@@ -198,11 +205,10 @@ namespace SecGateConnector
                             int i2 = RegVal.Substring(0, i - 1).LastIndexOf('_');
                             if (i2 > 0)
                             {
-                                // A segment that does not parse as a date throws, and the catch
-                                // below then ends the loop, so no later values are examined in
-                                // that run.
-                                DateTime RegDate = DateTime.Parse(RegVal.Substring(i2 + 1, i - i2 - 1));
-                                if (RegDate < DateTime.Today)
+                                // A segment that does not parse as a date is skipped, and the
+                                // loop goes on with the later values.
+                                DateTime RegDate;
+                                if (DateTime.TryParse(RegVal.Substring(i2 + 1, i - i2 - 1), out RegDate) && RegDate < DateTime.Today)
                                 {
                                     myKey.DeleteValue(RegVal);
                                 }
@@ -770,6 +776,10 @@ namespace SecGateConnector
                 return;
             }
             // The access is released again at the end of this method.
+            // Close existing subscription. Cannot be re-used on some protocols. It is closed
+            // before its queue is deleted, so the broker's cancel cannot cross the client's own.
+            LogTrace("RecreateReply: Before Close subscription");
+            CloseSubscription();
             try
             {
                 // Get rid of any possibly existing queue. A queue that was already consumed can never yield any results.
@@ -782,9 +792,6 @@ namespace SecGateConnector
             {
                 LogError(ex);
             }
-            // Close existing subscription. Cannot be re-used on some protocols.
-            LogTrace("RecreateReply: Before Close subscription");
-            CloseSubscription();
 
             LogTrace("RecreateReply: Before queue declare");
             // Create a new callback queue and consumer.
