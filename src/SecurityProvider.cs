@@ -17,7 +17,7 @@ namespace SecGateConnector.dratalinApi
                 ProviderType = 0x01
             };
 
-            RSACryptoServiceProvider rsaProvider = new RSACryptoServiceProvider(1024, cspParameters);
+            RSACryptoServiceProvider rsaProvider = new RSACryptoServiceProvider(2048, cspParameters);
 
             string exportedPublicKey = Convert.ToBase64String(rsaProvider.ExportCspBlob(false));
             string exportedPrivateKey = Convert.ToBase64String(rsaProvider.ExportCspBlob(true));
@@ -38,6 +38,7 @@ namespace SecGateConnector.dratalinApi
 
             byte[] inputBuffer = Encoding.UTF8.GetBytes(data);
             byte[] outputBytes = rsa.Encrypt(inputBuffer, false);
+            rsa.Dispose();
 
             return Convert.ToBase64String(outputBytes);
         }
@@ -52,6 +53,7 @@ namespace SecGateConnector.dratalinApi
             rsa.ImportCspBlob(Convert.FromBase64String(privateKey));
 
             byte[] plainTextBytes = rsa.Decrypt(Convert.FromBase64String(encryptedString), false);
+            rsa.Dispose();
             string returnValue = Encoding.UTF8.GetString(plainTextBytes, 0, plainTextBytes.Length);
 
             return returnValue;
@@ -95,6 +97,8 @@ namespace SecGateConnector.dratalinApi
             ICryptoTransform encryptor = aes.CreateEncryptor();
 
             byte[] outputBytes = encryptor.TransformFinalBlock(inputBytes, 0, inputBytes.Length);
+            encryptor.Dispose();
+            aes.Dispose();
 
             return Convert.ToBase64String(outputBytes);
         }
@@ -116,6 +120,8 @@ namespace SecGateConnector.dratalinApi
 
             byte[] inputBytes = Convert.FromBase64CharArray(encryptedString.ToCharArray(), 0, encryptedString.Length);
             string returnValue = Encoding.UTF8.GetString(decryptor.TransformFinalBlock(inputBytes, 0, inputBytes.Length));
+            decryptor.Dispose();
+            aes.Dispose();
 
             return returnValue;
         }

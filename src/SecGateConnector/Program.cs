@@ -340,8 +340,7 @@ namespace SecGateConnector
                         return default(T);
                     }
                     // One fresh reply queue is used per call, so a foreign correlation id is
-                    // treated as a failure and nothing more is read. No Error_ value is written on
-                    // this path.
+                    // treated as a failure and nothing more is read.
                     if (ea.BasicProperties.CorrelationId == corrId)
                     {
                         // A reply without this header throws and ends in the catch below, which
@@ -395,6 +394,7 @@ namespace SecGateConnector
                         logger.Error("ExecuteRpcCall: Invalid correlation-id. Expected: " + corrId + " Got: " + ea.BasicProperties.CorrelationId);
                         CloseSubscription();
                         logger.Error("ExecuteRpcCall: RPC Response:" + RpcResponseStatus.Error.ToString());
+                        WriteRegistryString("Error_" + FabGroup + "_" + FSessionID, "RPC " + RpcResponseStatus.Error.ToString());
                         return default(T);
                     }
                 }
@@ -403,6 +403,7 @@ namespace SecGateConnector
             {
                 logger.Error(ex);
                 CloseSubscription();
+                WriteRegistryString("Error_" + FabGroup + "_" + FSessionID, "RPC Exception: " + ex.Message);
             }
             finally
             {
@@ -562,6 +563,11 @@ namespace SecGateConnector
                         GetNewToken();
                         sftpOpenSessionResponse = PrepareDownloadSftpConnection(FSessionAesKey, FAccessToken, FabGroup);
                     }
+                    // A failed call leaves no response, and its reason is already in Error_.
+                    if (sftpOpenSessionResponse == null)
+                    {
+                        return;
+                    }
 
                     // App settings take precedence over the host and port the server returned. A
                     // port of 0, also the result of a missing or unparsable setting, means no
@@ -593,6 +599,11 @@ namespace SecGateConnector
                     {
                         GetNewToken();
                         sftpOpenSessionResponse = PrepareUploadSftpConnection(FSessionAesKey, FAccessToken, FabGroup);
+                    }
+                    // A failed call leaves no response, and its reason is already in Error_.
+                    if (sftpOpenSessionResponse == null)
+                    {
+                        return;
                     }
                     if (cSftpHostOverwrite != null && cSftpHostOverwrite != String.Empty)
                     {

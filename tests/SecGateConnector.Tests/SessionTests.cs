@@ -94,12 +94,15 @@ namespace SecGateConnector.Tests
         }
 
         [Fact]
-        public void GroupOfAnotherUserLeavesAnError()
+        public void GroupOfAnotherUserLeavesTheServersRefusal()
         {
             string id = Connector.NewSessionId();
             connector.RunCommand("UP", "alice", "alice-secret", "Research", id);
-            Assert.NotNull(Connector.Read("Error_Research_" + id));
+            Assert.Equal("RPC AccessDenied", Connector.Read("Error_Research_" + id));
             Assert.Null(Connector.Read("UpHost_Research_" + id));
+            connector.RunCommand("DOWN", "alice", "alice-secret", "Research", id);
+            Assert.Equal("RPC AccessDenied", Connector.Read("Error_Research_" + id));
+            Assert.Null(Connector.Read("DownHost_Research_" + id));
         }
     }
 }
