@@ -108,8 +108,7 @@ namespace SecGateConnector
         static int Main(string[] args)
         {
             Program pgm = new Program();
-            var configFile = NLog.Config.XmlLoggingConfiguration.AppConfig;
-            LogManager.Configuration = configFile;
+            LogManager.Configuration = NLog.Config.XmlLoggingConfiguration.AppConfig;
             try
             {
                 // A number from 0 to 99 that tags every log line, so interleaved output from
@@ -286,7 +285,7 @@ namespace SecGateConnector
 
             // execute the command
             byte[] messageBytes = System.Text.Encoding.UTF8.GetBytes(securityProvider.AesEncrypt(sessionAesKey, JsonConvert.SerializeObject(payload), 256));
-            string response = ExecuteRpcCall<string>(basicProperties, messageBytes, correlationId, sessionAesKey, true);
+            ExecuteRpcCall<string>(basicProperties, messageBytes, correlationId, sessionAesKey, true);
         }
 
         private void DeleteRegistryValue(string valName)
@@ -836,7 +835,7 @@ namespace SecGateConnector
             basicProperties.Headers = GenerateCommandHeaders(enqueueScanTaskCommand, accessToken);
             basicProperties.Expiration = sRpcCallTimeout;
             byte[] messageBytes = System.Text.Encoding.UTF8.GetBytes(securityProvider.AesEncrypt(sessionAesKey, JsonConvert.SerializeObject(payload), 256));
-            string response = ExecuteRpcCall<string>(basicProperties, messageBytes, correlationId, sessionAesKey, true);
+            ExecuteRpcCall<string>(basicProperties, messageBytes, correlationId, sessionAesKey, true);
         }
 
         private HandshakeResponse TryLogin(string username, string password, string sessionAesKey)
@@ -868,7 +867,6 @@ namespace SecGateConnector
             HandshakeRequestPayload payload = new HandshakeRequestPayload(username, password, String.Empty, false, null, loginUserIdAzureAd, localHostName, localIpList);
             // create the handshake request with encrypted key and payload
             HandshakeRequest handshakeRequestObject = new HandshakeRequest(securityProvider.RsaEncrypt(cRSAPublicKey, sessionAesKey), securityProvider.AesEncrypt(sessionAesKey, JsonConvert.SerializeObject(payload), 256));
-            string sessionAesKeyEncrypted = securityProvider.RsaEncrypt(cRSAPublicKey, sessionAesKey);
             RecreateReplyQueue(this.channel);
 
             IBasicProperties basicProperties = this.channel.CreateBasicProperties();
