@@ -22,9 +22,7 @@ namespace SecGateConnector.dratalinApi
             string exportedPublicKey = Convert.ToBase64String(rsaProvider.ExportCspBlob(false));
             string exportedPrivateKey = Convert.ToBase64String(rsaProvider.ExportCspBlob(true));
 
-            RsaKeyPair returnValue = new RsaKeyPair(exportedPrivateKey, exportedPublicKey);
-
-            return returnValue;
+            return new RsaKeyPair(exportedPrivateKey, exportedPublicKey);
         }
 
         public string RsaEncrypt(string publicKey, string data)
@@ -54,9 +52,8 @@ namespace SecGateConnector.dratalinApi
 
             byte[] plainTextBytes = rsa.Decrypt(Convert.FromBase64String(encryptedString), false);
             rsa.Dispose();
-            string returnValue = Encoding.UTF8.GetString(plainTextBytes, 0, plainTextBytes.Length);
 
-            return returnValue;
+            return Encoding.UTF8.GetString(plainTextBytes, 0, plainTextBytes.Length);
         }
 
         public string CreateAesKey(int keySize = 256)
