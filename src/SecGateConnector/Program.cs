@@ -757,10 +757,10 @@ namespace SecGateConnector
             myKey = myKey.OpenSubKey(cRegistryKey);
             if (myKey != null)
             {
-                object obj = myKey.GetValue(valName);
-                if (obj != null)
+                object value = myKey.GetValue(valName);
+                if (value != null)
                 {
-                    return Base64Decode(obj.ToString());
+                    return Base64Decode(value.ToString());
                 }
                 else
                 {
